@@ -27,7 +27,7 @@ namespace RenriNix {
             ok(app.head.Text.Contains("つながっています") || app.head.Text.Contains("切れて"), "上の言葉: " + app.head.Text);
             ok(app.now[2].Text.StartsWith("インターネット "), "今の値: " + string.Join(" / ", app.now.Select(l => l.Text)));
             var rep = app.ReportText();
-            ok(rep.StartsWith("【インターネットの途切れの記録】") && rep.Contains("インターネット 1.1.1.1"), "報告文");
+            ok(rep.StartsWith("【インターネットの途切れの記録】") && rep.Contains("インターネット " + app.tg.Net), "報告文");
             var csv = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenriNixWatch", DateTime.Now.ToString("yyyy-MM-dd") + ".csv");
             ok(File.Exists(csv), "記録のファイル");
 

@@ -276,8 +276,8 @@ namespace RenriNix
         public string Router = "";   // 家のルーター（空は経路の1つ目）
         public string Isp = "";      // プロバイダーの入り口（自動。直せる）
         public bool IspV6;
-        public string Net = "1.1.1.1";
-        public string Net6 = "2606:4700:4700::1111";
+        public string Net = Environment.GetEnvironmentVariable("RENRINIX_NET") ?? "1.1.1.1";
+        public string Net6 = Environment.GetEnvironmentVariable("RENRINIX_NET6") ?? "2606:4700:4700::1111";
         public string Line = "";     // 回線の説明（報告文へ渡す）
     }
 
