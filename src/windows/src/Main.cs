@@ -160,11 +160,13 @@ namespace RenriNix {
             }
             if (!cut && wasDown && outs.Count > 0) { var o = outs[outs.Count - 1]; if (tray.Visible) tray.ShowBalloonTip(4000, "つながりました", Logic.Dur(o.Seconds) + " 切れていました（" + o.Where + "）", ToolTipIcon.Info); }
             wasDown = cut;
-            if (outs.Count != lastOut) { lastOut = outs.Count; FillList(); }
+            var lastEnd = outs.Count > 0 ? outs[outs.Count - 1].End : DateTime.MinValue;   // 続いている途切れは長さが伸びる
+            if (outs.Count != lastOut || lastEnd != lastOutEnd) { lastOut = outs.Count; lastOutEnd = lastEnd; FillList(); }
             if (Visible && WindowState != FormWindowState.Minimized) { Status(); graph.Invalidate(); }
         }
 
         int lastOut, lastScan;
+        DateTime lastOutEnd;
         DateTime? focusAt;   // 一覧の行を2回クリックしたら、その前後5分を見る
 
         List<Outage> Full() {
