@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -54,6 +55,14 @@ public class AppTests
         Assert.Single(a.outs);
         Assert.Equal(1, a.lv.Items.Count);
         Assert.Equal(new[] { Logic.HOME, Logic.Dur(a.outs[0].Seconds) }, new[] { a.lv.Items[0].SubItems[2].Text, a.lv.Items[0].SubItems[1].Text });
+        // 2回クリックで前後5分、別の幅から10分に戻せば今の10分
+        var focus = typeof(App).GetField("focusAt", BindingFlags.Instance | BindingFlags.NonPublic);
+        var span = Find<ComboBox>(a, x => x.Items.Contains("10分"));
+        a.lv.Items[0].Selected = true;
+        typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(a.lv, new object[] { EventArgs.Empty });
+        Assert.Equal(new object[] { 0, a.outs[0].Start }, new[] { span.SelectedIndex, focus.GetValue(a) });
+        span.SelectedIndex = 1; span.SelectedIndex = 0;
+        Assert.Null(focus.GetValue(a));
         a.Close();
     }
 

@@ -93,7 +93,7 @@ namespace RenriNix {
             try { using (var k = Registry.CurrentUser.OpenSubKey(RUN)) auto.Checked = k != null && k.GetValue("RenriNixWatch") != null; } catch { }
             every.SelectedIndexChanged += (o, e) => { sec = Secs[every.SelectedIndex]; Save(); };
             sound.CheckedChanged += (o, e) => Save();
-            span.SelectedIndexChanged += (o, e) => graph.Invalidate();
+            span.SelectedIndexChanged += (o, e) => { focusAt = null; graph.Invalidate(); };
             auto.CheckedChanged += (o, e) => {
                 try { using (var k = Registry.CurrentUser.CreateSubKey(RUN)) { if (auto.Checked) k.SetValue("RenriNixWatch", "\"" + Application.ExecutablePath + "\" --tray"); else k.DeleteValue("RenriNixWatch", false); } }
                 catch (Exception ex) { sub.Text = "⚠ 設定できませんでした（" + ex.Message + "）"; }
