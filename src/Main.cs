@@ -153,7 +153,7 @@ namespace RenriNix {
             ticks.Add(t);
             Write(t);
             outs = Full();
-            bool cut = Logic.Where(t) != null && Logic.Where(t) != "名前を引けない（DNS）" && ticks.Count >= 2 && Logic.Where(ticks[ticks.Count - 2]) != null;
+            bool cut = Logic.Where(t) != null && Logic.Where(t) != Logic.DNSW && ticks.Count >= 2 && Logic.Where(ticks[ticks.Count - 2]) != null;
             if (cut && !wasDown) {
                 if (sound.Checked) System.Media.SystemSounds.Exclamation.Play();
                 if (tray.Visible) tray.ShowBalloonTip(4000, "インターネットが切れました", Logic.Where(t), ToolTipIcon.Warning);
@@ -233,7 +233,7 @@ namespace RenriNix {
             foreach (var o in outs.AsEnumerable().Reverse()) {
                 var it = new ListViewItem(new[] { o.Start.ToString("MM/dd HH:mm:ss"), Logic.Dur(o.Seconds), o.Where, o.End.ToString("MM/dd HH:mm:ss") });
                 it.Tag = o;
-                it.ForeColor = o.Where == "家の中（ルーター・Wi-Fi）" ? Color.FromArgb(150, 80, 0) : Red;
+                it.ForeColor = o.Where == Logic.HOME ? Color.FromArgb(150, 80, 0) : Red;
                 lv.Items.Add(it);
             }
             lv.EndUpdate();
