@@ -129,12 +129,10 @@ namespace RenriNix {
                 while (!IsDisposed) {
                     var next = DateTime.Now.AddSeconds(sec);
                     if (running) {
-                        {
-                            var t = Probe.Once(tg, n++ % 5 == 0);
-                            if (gapNext || (prev != DateTime.MinValue && (t.At - prev).TotalSeconds > sec * 3 + 5)) { t.Gap = true; gapNext = false; }
-                            prev = t.At;
-                            try { BeginInvoke((Action)(() => Add(t))); } catch { break; }
-                        }
+                        var t = Probe.Once(tg, n++ % 5 == 0);
+                        if (gapNext || (prev != DateTime.MinValue && (t.At - prev).TotalSeconds > sec * 3 + 5)) { t.Gap = true; gapNext = false; }
+                        prev = t.At;
+                        try { BeginInvoke((Action)(() => Add(t))); } catch { break; }
                         if (n == 6) try { BeginInvoke((Action)(() => Trim())); } catch { }   // 最初だけ。10秒ほど探して使わなくなる分を返す
                         if (n % 30 == 0 && (string.IsNullOrEmpty(tg.Router) || string.IsNullOrEmpty(tg.Isp))) {
                             var f = Probe.Find();
@@ -221,8 +219,8 @@ namespace RenriNix {
             head.ForeColor = !running ? Soft : (where == null ? Green : Red);
             var total = outs.Sum(o => o.Seconds);
             sub.Text = "見張り始めて " + Logic.Dur((last.At - ticks[0].At).TotalSeconds) + "・途切れ " + outs.Count + " 回（合計 " + Logic.Dur(total) + "）・インターネットの応答なし " + Logic.Stats(ticks.Select(x => x.Net)).LossPct.ToString("0.0") + "%";
-            var t2 = last; var dns = ticks.LastOrDefault(x => x.Dns != -2).Dns;
-            var vs = new short[] { t2.Router, t2.Isp, t2.Net, dns };
+            var dns = ticks.LastOrDefault(x => x.Dns != -2).Dns;
+            var vs = new short[] { last.Router, last.Isp, last.Net, dns };
             var names = new[] { "ルーター", "プロバイダー", "インターネット", "DNS" };
             for (int i = 0; i < 4; i++) now[i].Text = names[i] + " " + ((i < 2 && Name(i) == "") ? "（見つからない）" : (vs[i] == -1 ? "✕ 応答なし" : vs[i] == -2 ? "—" : vs[i] + "ms"));
         }
@@ -293,7 +291,7 @@ namespace RenriNix {
                     }
                     if (pts.Count > 1) using (var p = new Pen(Line[which], which == 2 ? 2f : 1.4f)) g.DrawLines(p, pts.ToArray());
                     using (var br = new SolidBrush(Line[which]))
-                        foreach (var f in fail.Distinct()) g.FillRectangle(br, (float)f - 1, H - B - 6 - which * 4, 3, 3);
+                        foreach (var f in fail.Distinct()) g.FillRectangle(br, f - 1, H - B - 6 - which * 4, 3, 3);
                 }
             }
         }
