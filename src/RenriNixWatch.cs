@@ -309,7 +309,7 @@ namespace RenriNix
 
         public static List<string> Hops(string dest, int max)
         {
-            var outs = new List<string>();
+            var hops = new List<string>();
             using (var ping = new Ping())
             {
                 for (int ttl = 1; ttl <= max; ttl++)
@@ -325,10 +325,10 @@ namespace RenriNix
                         }
                         catch (Exception) { }
                     }
-                    outs.Add(ip);
+                    hops.Add(ip);
                 }
             }
-            return outs;
+            return hops;
         }
 
         public static Targets Find()
