@@ -85,14 +85,14 @@ namespace RenriNix {
             Controls.Add(head);
             new ToolTip().SetToolTip(copy, "プロバイダーやマンションの管理会社に送れる文にしてコピーします（いつ・何秒・どこで切れたか、応答なしの割合）");
 
-            var cfg = Load();
+            var cfg = LoadSettings();
             every.SelectedIndex = Math.Max(0, Array.IndexOf(Secs, cfg.Item1));
             span.SelectedIndex = 1;
             sound.Checked = cfg.Item2;
             sec = Secs[every.SelectedIndex];
             try { using (var k = Registry.CurrentUser.OpenSubKey(RUN)) auto.Checked = k != null && k.GetValue("RenriNixWatch") != null; } catch { }
-            every.SelectedIndexChanged += (o, e) => { sec = Secs[every.SelectedIndex]; Save(); };
-            sound.CheckedChanged += (o, e) => Save();
+            every.SelectedIndexChanged += (o, e) => { sec = Secs[every.SelectedIndex]; SaveSettings(); };
+            sound.CheckedChanged += (o, e) => SaveSettings();
             span.SelectedIndexChanged += (o, e) => { focusAt = null; graph.Invalidate(); };
             auto.CheckedChanged += (o, e) => {
                 try { using (var k = Registry.CurrentUser.CreateSubKey(RUN)) { if (auto.Checked) k.SetValue("RenriNixWatch", "\"" + Application.ExecutablePath + "\" --tray"); else k.DeleteValue("RenriNixWatch", false); } }
@@ -116,8 +116,8 @@ namespace RenriNix {
 
         void Power(object s, PowerModeChangedEventArgs e) { if (e.Mode == PowerModes.Resume) gapNext = true; }   // 画面を閉じていた時間は記録に残さない
 
-        Tuple<int, bool> Load() { try { var f = File.ReadAllText(Path.Combine(Dir, "settings.txt")).Split(','); return Tuple.Create(int.Parse(f[0]), f[1] == "1"); } catch { return Tuple.Create(2, false); } }
-        void Save() { try { Directory.CreateDirectory(Dir); File.WriteAllText(Path.Combine(Dir, "settings.txt"), (int)sec + "," + (sound.Checked ? "1" : "0")); } catch { } }
+        Tuple<int, bool> LoadSettings() { try { var f = File.ReadAllText(Path.Combine(Dir, "settings.txt")).Split(','); return Tuple.Create(int.Parse(f[0]), f[1] == "1"); } catch { return Tuple.Create(2, false); } }
+        void SaveSettings() { try { Directory.CreateDirectory(Dir); File.WriteAllText(Path.Combine(Dir, "settings.txt"), (int)sec + "," + (sound.Checked ? "1" : "0")); } catch { } }
 
         void Start() {
             var sw = Stopwatch.StartNew();
@@ -196,7 +196,7 @@ namespace RenriNix {
             } catch { }
         }
 
-        string Name(int i) {
+        string TargetName(int i) {
             if (tg == null) return "";
             switch (i) {
                 case 2: return "インターネット " + tg.Net;
@@ -207,7 +207,7 @@ namespace RenriNix {
         }
 
         public string ReportText() {
-            return Logic.Report(ticks, outs, new[] { Name(0), Name(1), Name(2), Name(3) }, sec, tg == null ? "" : tg.Line);
+            return Logic.Report(ticks, outs, new[] { TargetName(0), TargetName(1), TargetName(2), TargetName(3) }, sec, tg == null ? "" : tg.Line);
         }
 
         void Status() {
@@ -222,7 +222,7 @@ namespace RenriNix {
             var dns = ticks.LastOrDefault(x => x.Dns != -2).Dns;
             var vs = new short[] { last.Router, last.Isp, last.Net, dns };
             var names = new[] { "ルーター", "プロバイダー", "インターネット", "DNS" };
-            for (int i = 0; i < 4; i++) now[i].Text = names[i] + " " + ((i < 2 && Name(i) == "") ? "（見つからない）" : (vs[i] == -1 ? "✕ 応答なし" : vs[i] == -2 ? "—" : vs[i] + "ms"));
+            for (int i = 0; i < 4; i++) now[i].Text = names[i] + " " + ((i < 2 && TargetName(i) == "") ? "（見つからない）" : (vs[i] == -1 ? "✕ 応答なし" : vs[i] == -2 ? "—" : vs[i] + "ms"));
         }
 
         void FillList() {
@@ -263,10 +263,10 @@ namespace RenriNix {
                 using (var grid = new Pen(Color.FromArgb(238, 232, 224))) {
                     for (int i = 0; i <= 4; i++) { var v = top * i / 4; g.DrawLine(grid, L, Y(v), W - R, Y(v)); g.DrawString(v + "ms", font, soft, 2, Y(v) - 7); }
                 }
-                var span_ = end - beg;
-                var fmt = span_.TotalHours > 20 ? "MM/dd HH:mm" : span_.TotalMinutes < 10 ? "HH:mm:ss" : "HH:mm";
+                var range = end - beg;
+                var fmt = range.TotalHours > 20 ? "MM/dd HH:mm" : range.TotalMinutes < 10 ? "HH:mm:ss" : "HH:mm";
                 for (int i = 0; i <= 4; i++) {
-                    var t = beg.AddSeconds(span_.TotalSeconds * i / 4); var s = t.ToString(fmt);
+                    var t = beg.AddSeconds(range.TotalSeconds * i / 4); var s = t.ToString(fmt);
                     var w = g.MeasureString(s, font); g.DrawString(s, font, soft, Math.Min(W - R - w.Width, Math.Max(L, X(t) - w.Width / 2)), H - B + 6);
                 }
                 using (var red = new SolidBrush(Color.FromArgb(50, Red)))
